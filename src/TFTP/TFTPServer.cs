@@ -11,7 +11,6 @@ namespace LMANHelper.TFTP
     {
         private TftpServer server;
         private String ServerDirectory = (Configurations.AppMainPath + @"\Logs");
-        private string sourceName = "";
 
         public TFTPServer()
         {
@@ -62,6 +61,7 @@ namespace LMANHelper.TFTP
             char[] separator = new char[] { ':' };
             string[] ip = client.ToString().Split(separator);
             bool foundAddress = false;
+            string sourceName = "";
             using (List<ConfigParameters.IPAndPort>.Enumerator enumerator = Configurations.con.SourcesToListen.GetEnumerator())
             {
                 // No break: if several sources share an address, the last match sets sourceName.
@@ -71,19 +71,18 @@ namespace LMANHelper.TFTP
                     if (ipp.IPAddress.Trim() == ip[0].Trim())
                     {
                         foundAddress = true;
-                        // sourceName is one field on the server, so concurrent transfers from
-                        // different sources can tag files with whichever source wrote last.
-                        this.sourceName = ipp.ServerName;
+                        sourceName = ipp.ServerName;
                     }
                 }
             }
             if (foundAddress)
             {
                 transfer.OnError += new TftpErrorHandler(this.Transfer_OnError);
-                transfer.OnFinished += new TftpEventHandler(this.Transfer_OnFinished);
                 // Filenames supplied by the client are resolved inside the Logs directory; names
                 // that escape it, such as "..\x", resolve to null and are rejected.
                 string FileToWrite = this.ResolveInServerDirectory(transfer.Filename);
+                // Each transfer carries its own source name and resolved path.
+                transfer.OnFinished += finished => this.Transfer_OnFinished(finished, FileToWrite, sourceName);
                 if (FileToWrite == null)
                 {
                     Helper.LogIt(MultiLanguageHelper.MLangHelper.GetTranslate("TFTP_TransferReject") + transfer.Filename);
@@ -130,17 +129,13 @@ namespace LMANHelper.TFTP
             Helper.LogIt(transfer.Filename + error.ToString());
         }
 
-        private void Transfer_OnFinished(ITftpTransfer transfer)
+        private void Transfer_OnFinished(ITftpTransfer transfer, string FileToWrite, string sourceName)
         {
-            // Rebuilds the path from the raw filename without the directory check; it matches the
-            // file written only when that name resolved as-is.
-            string FileToWrite = Path.Combine(this.ServerDirectory, transfer.Filename);
             try
             {
-                // Target name is source name plus local timestamp, e.g.
-                // "Router_05032024143000.txt"; two transfers from the same source in one second
-                // collide and Copy throws.
-                string FileToMove = this.sourceName + "_" + DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt";
+                // Target name is source name plus local timestamp with milliseconds, e.g.
+                // "Router_05032024143000123.txt".
+                string FileToMove = sourceName + "_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".txt";
                 File.Copy(FileToWrite, Configurations.con.TIBApplicationLogFolderPath + @"\" + FileToMove);
                 // The transfer is disposed before deleting so that its stream releases the file.
                 transfer.Dispose();
