@@ -7,31 +7,31 @@ namespace LMANHelper
     /// </summary>
     public class ConfigParameters
     {
-        public int SyslogServerPort { get; set; }
+        public int SyslogServerPort;
 
         /// <summary>
         /// Where the user-interface receiver listens.
         /// </summary>
-        public IPAndPort UIServer { get; set; }
+        public IPAndPort UIServer;
 
-        public List<IPAndPort> SourcesToListen { get; set; } = new List<IPAndPort>();
+        public List<IPAndPort> SourcesToListen = new List<IPAndPort>();
 
-        public string DatabaseFileName { get; set; }
+        public string DatabaseFileName;
 
         /// <summary>
         /// The folder that the signing service reads.
         /// </summary>
-        public string TIBApplicationLogFolderPath { get; set; }
+        public string TIBApplicationLogFolderPath;
 
         public class IPAndPort
         {
-            public string IPAddress { get; set; }
+            public string IPAddress;
 
-            public int Port { get; set; }
+            public int Port;
 
-            public string ServerName { get; set; }
+            public string ServerName;
 
-            public string ServerBrandModel { get; set; }
+            public string ServerBrandModel;
         }
     }
 }

@@ -13,15 +13,9 @@ namespace LMANHelper
 
         private static readonly object logLock = new object();
 
-        /// <summary>
-        /// Asks Windows' sc whether the signing service runs.
-        /// </summary>
         public static bool IsIpLogImzalayiciRunning => Sc("query IpLogImzalayici").Contains("RUNNING");
 
-        /// <summary>
-        /// Appends a time-stamped line to LMANService.log beside the exe; receivers and timers log
-        /// from several threads at once.
-        /// </summary>
+        // Receivers and timers log from several threads at once.
         public static void LogIt(string message)
         {
             lock (logLock)
@@ -47,10 +41,7 @@ namespace LMANHelper
             Sc("start " + name);
         }
 
-        /// <summary>
-        /// Moves every file at the top of the TIB folder into Archive\&lt;period as ddMMyyyyHH&gt;.zip
-        /// there, creating the zip or adding to it.
-        /// </summary>
+        // Moves the files at the top of the TIB folder into its Archive\<period>.zip.
         public static void Archiver(DateTime period)
         {
             string archiveFolder = Path.Combine(Configurations.con.TIBApplicationLogFolderPath, "Archive");

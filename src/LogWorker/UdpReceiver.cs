@@ -24,9 +24,6 @@ namespace LogWorker
         private volatile bool receiving = true;
         private IPEndPoint client;
 
-        /// <summary>
-        /// Listens on SyslogServerPort on all addresses.
-        /// </summary>
         public UdpReceiver(ReceiverTypes receiverType)
             : this(new IPEndPoint(IPAddress.Any, Configurations.con.SyslogServerPort), receiverType)
         {
@@ -88,9 +85,6 @@ namespace LogWorker
             this.socket.Close();
         }
 
-        /// <summary>
-        /// Sends the message's line to the client that sent "200"; nothing while no client is known.
-        /// </summary>
         public void SendToClient(StandartSyslog syslog)
         {
             IPEndPoint uiClient = this.client;
@@ -101,10 +95,7 @@ namespace LogWorker
             }
         }
 
-        /// <summary>
-        /// Writes the stored records to Syslog_&lt;ddMMyyyyHHmmss&gt;.txt in the TIB folder, one line
-        /// each, and deletes the records written from the database.
-        /// </summary>
+        // Deletes only the records written, not those that arrive meanwhile.
         public void WriteToFile()
         {
             List<KeyValuePair<long, string>> records = DatabaseHelper.ReadRecords();
@@ -116,9 +107,6 @@ namespace LogWorker
             DatabaseHelper.DeleteRecordsUpTo(records.Last().Key);
         }
 
-        /// <summary>
-        /// A datagram from a configured source is stored and raised; one from any other address is dropped.
-        /// </summary>
         private void HandleSyslogMessage(string message, IPEndPoint sender)
         {
             ConfigParameters.IPAndPort source = Configurations.con.SourcesToListen.FirstOrDefault(ipp => ipp.IPAddress.Trim() == sender.Address.ToString());
@@ -130,10 +118,7 @@ namespace LogWorker
             }
         }
 
-        /// <summary>
-        /// "200" connects the sender as the client, "201" is its heartbeat and "202" disconnects:
-        /// the codes of the service's custom commands.
-        /// </summary>
+        // The codes of the service's custom commands: connect, heartbeat, disconnect.
         private void HandleClientMessage(string message, IPEndPoint sender)
         {
             switch (message)

@@ -48,15 +48,14 @@ namespace Tftp.Net
         public static readonly TftpErrorPacket AccessViolation = new TftpErrorPacket(2, "Access violation");
         public static readonly TftpErrorPacket FileAlreadyExists = new TftpErrorPacket(6, "File already exists");
 
+        public readonly ushort ErrorCode;
+        public readonly string ErrorMessage;
+
         public TftpErrorPacket(ushort errorCode, string errorMessage)
         {
             this.ErrorCode = errorCode;
             this.ErrorMessage = errorMessage;
         }
-
-        public ushort ErrorCode { get; }
-
-        public string ErrorMessage { get; }
     }
 
     public class TftpServer
