@@ -2,25 +2,18 @@ namespace LMANHelper
 {
     using System.Collections.Generic;
 
-    /// <summary>
-    /// The settings read from LMANConfig.xml.
-    /// </summary>
     public class ConfigParameters
     {
         public int SyslogServerPort;
 
-        /// <summary>
-        /// Where the user-interface receiver listens.
-        /// </summary>
+        // Where the user-interface receiver listens.
         public IPAndPort UIServer;
 
         public List<IPAndPort> SourcesToListen = new List<IPAndPort>();
 
         public string DatabaseFileName;
 
-        /// <summary>
-        /// The folder that the signing service reads.
-        /// </summary>
+        // The folder that the signing service reads.
         public string TIBApplicationLogFolderPath;
 
         public class IPAndPort

@@ -118,7 +118,7 @@ namespace LMANHelper
                 this.SyslogServer = new UdpReceiver(ReceiverTypes.SYSLOG_RECEIVER);
                 this.SyslogServer.SyslogMessageReceived += new EventHandler<Parser.StandartSyslog>(this.SyslogServer_SyslogMessageReceived);
                 this.SyslogServer.StartReceive();
-            });
+            }).ContinueWith(this.ReceiverFailed, TaskContinuationOptions.OnlyOnFaulted);
 
         private Task RunManagementServer() => 
             Task.Run(delegate {
@@ -127,7 +127,13 @@ namespace LMANHelper
                 this.uiServer.ClientDisconnectMessageReceived += new EventHandler(this.UiServer_ClientDisconnectMessageReceived);
                 this.uiServer.HearthBeatMessageReceived += new EventHandler(this.UiServer_HearthBeatMessageReceived);
                 this.uiServer.StartReceive();
-            });
+            }).ContinueWith(this.ReceiverFailed, TaskContinuationOptions.OnlyOnFaulted);
+
+        private void ReceiverFailed(Task task)
+        {
+            Helper.LogIt(this, task.Exception.ToString());
+            this.Stop();
+        }
 
         /// <summary>
         /// Messages go to the UI only while a client is connected and has sent a heartbeat within
@@ -208,8 +214,8 @@ namespace LMANHelper
         {
             Helper.LogIt(MLangHelper.GetTranslate("LMANService_ServiceStopSequenceWorking"));
             Helper.LogIt(MLangHelper.GetTranslate("LMANService_SyslogListeningIsStoping"));
-            this.uiServer.StopReceive();
-            this.SyslogServer.StopReceive();
+            this.uiServer?.StopReceive();
+            this.SyslogServer?.StopReceive();
         }
 
         /// <summary>

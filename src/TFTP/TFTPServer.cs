@@ -127,6 +127,7 @@ namespace LMANHelper.TFTP
         private void Transfer_OnError(ITftpTransfer transfer, TftpTransferError error)
         {
             Helper.LogIt(transfer.Filename + error.ToString());
+            transfer.Dispose();
         }
 
         private void Transfer_OnFinished(ITftpTransfer transfer, string FileToWrite, string sourceName)
@@ -136,9 +137,9 @@ namespace LMANHelper.TFTP
                 // Target name is source name plus local timestamp with milliseconds, e.g.
                 // "Router_05032024143000123.txt".
                 string FileToMove = sourceName + "_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".txt";
-                File.Copy(FileToWrite, Configurations.con.TIBApplicationLogFolderPath + @"\" + FileToMove);
                 // The transfer is disposed before deleting so that its stream releases the file.
                 transfer.Dispose();
+                File.Copy(FileToWrite, Configurations.con.TIBApplicationLogFolderPath + @"\" + FileToMove);
                 File.Delete(FileToWrite);
             }
             catch (Exception ex)

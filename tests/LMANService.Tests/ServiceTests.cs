@@ -13,8 +13,7 @@ namespace LMANHelper.Tests
     using LogWorker;
     using Xunit;
 
-    // Calls the service as the service control manager does; started once for the run, since
-    // OnStop leaves the TFTP server on port 69.
+    // Started once for the run, since OnStop leaves the TFTP server on port 69.
     public class TestService : LMANService, IDisposable
     {
         public TestService()
@@ -22,16 +21,14 @@ namespace LMANHelper.Tests
             this.Start();
         }
 
-        public void Start()
+        public void Start(bool wait = true)
         {
             this.OnStart(null);
-            while (Helper.CheckPortBind(514) || Helper.CheckPortBind(5140))
+            while (wait && (Helper.CheckPortBind(514) || Helper.CheckPortBind(5140)))
             {
                 Thread.Sleep(50);
             }
         }
-
-        public void StopService() => this.OnStop();
 
         public void Command(int command) => this.OnCustomCommand(command);
 
@@ -60,9 +57,18 @@ namespace LMANHelper.Tests
             Assert.True(FirewallHelper.Instance.HasAuthorization(Configurations.AppMainPath + "LMANService.exe"));
             Assert.False(Helper.CheckPortBind(69));
             Assert.True(((System.Timers.Timer)this.service.Field("archiveTimer")).Enabled);
-            this.service.StopService();
+            this.service.Stop();
             Thread.Sleep(300);
             Assert.True(Helper.CheckPortBind(514) && Helper.CheckPortBind(5140));
+            // A receiver that cannot bind stops the service; an unstarted one stops too.
+            using (Socket holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                holder.Bind(new IPEndPoint(IPAddress.Any, 514));
+                this.service.Start(false);
+                Thread.Sleep(300);
+            }
+            Assert.True(Helper.CheckPortBind(5140));
+            new LMANService().Stop();
             this.service.Start();
         }
 
