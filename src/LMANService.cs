@@ -3,7 +3,6 @@ namespace LMANHelper
     using LogWorker;
     using MultiLanguageHelper;
     using System;
-    using System.Collections.Generic;
     using System.IO;
     using System.Runtime.CompilerServices;
     using System.Runtime.Versioning;
@@ -72,29 +71,21 @@ namespace LMANHelper
                 // the first forwarded message arrives; both run as tasks that are not awaited.
                 this.RunManagementServer();
                 Helper.LogIt(MLangHelper.GetTranslate("LMANService_GettingSourceRecords"));
-                using (List<ConfigParameters.IPAndPort>.Enumerator enumerator = Configurations.con.SourcesToListen.GetEnumerator())
+                foreach (ConfigParameters.IPAndPort ipp in Configurations.con.SourcesToListen)
                 {
-                    while (enumerator.MoveNext())
-                    {
-                        ConfigParameters.IPAndPort ipp = enumerator.Current;
-                        Helper.LogIt(MLangHelper.GetTranslate("LMANService_SourceIPAndPortInit") + " " + MLangHelper.GetTranslate("LANForm_ipAddressLabel") + " : " + ipp.IPAddress + " Port : " + Configurations.con.SyslogServerPort);
-                    }
+                    Helper.LogIt(MLangHelper.GetTranslate("LMANService_SourceIPAndPortInit") + " " + MLangHelper.GetTranslate("LANForm_ipAddressLabel") + " : " + ipp.IPAddress + " Port : " + Configurations.con.SyslogServerPort);
                 }
                 this.RunSyslogserver();
-                using (List<ConfigParameters.IPAndPort>.Enumerator enumerator = Configurations.con.SourcesToListen.GetEnumerator())
+                foreach (ConfigParameters.IPAndPort ipp in Configurations.con.SourcesToListen)
                 {
-                    while (enumerator.MoveNext())
+                    // Brand/model is lowercased and whitespace is removed, so "HSP 500" and
+                    // "hsp500" both match; only one TFTP server is started however many
+                    // sources match.
+                    if (Regex.Replace(ipp.ServerBrandModel.ToLower(), @"\s+", "").Contains("hsp500"))
                     {
-                        ConfigParameters.IPAndPort ipp = enumerator.Current;
-                        // Brand/model is lowercased and whitespace is removed, so "HSP 500" and
-                        // "hsp500" both match; only one TFTP server is started however many
-                        // sources match.
-                        if (Regex.Replace(ipp.ServerBrandModel.ToLower(), @"\s+", "").Contains("hsp500"))
-                        {
-                            this.tftpServer = new TFTPServer();
-                            this.tftpServer.StartTFTPServer();
-                            break;
-                        }
+                        this.tftpServer = new TFTPServer();
+                        this.tftpServer.StartTFTPServer();
+                        break;
                     }
                 }
                 // Timers are enabled last, after all receivers are requested, so the first archive

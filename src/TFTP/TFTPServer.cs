@@ -1,7 +1,6 @@
 namespace LMANHelper.TFTP
 {
     using System;
-    using System.Collections.Generic;
     using System.IO;
     using System.Net;
     using System.Runtime.CompilerServices;
@@ -62,17 +61,13 @@ namespace LMANHelper.TFTP
             string[] ip = client.ToString().Split(separator);
             bool foundAddress = false;
             string sourceName = "";
-            using (List<ConfigParameters.IPAndPort>.Enumerator enumerator = Configurations.con.SourcesToListen.GetEnumerator())
+            // No break: if several sources share an address, the last match sets sourceName.
+            foreach (ConfigParameters.IPAndPort ipp in Configurations.con.SourcesToListen)
             {
-                // No break: if several sources share an address, the last match sets sourceName.
-                while (enumerator.MoveNext())
+                if (ipp.IPAddress.Trim() == ip[0].Trim())
                 {
-                    ConfigParameters.IPAndPort ipp = enumerator.Current;
-                    if (ipp.IPAddress.Trim() == ip[0].Trim())
-                    {
-                        foundAddress = true;
-                        sourceName = ipp.ServerName;
-                    }
+                    foundAddress = true;
+                    sourceName = ipp.ServerName;
                 }
             }
             if (foundAddress)
