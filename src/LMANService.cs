@@ -148,7 +148,7 @@ namespace LMANHelper
                 }
                 // Archives when the hour has moved forward, or when it wrapped from 23 to 0. With
                 // 60-second ticks, one tick in each new hour fires this.
-                if ((this.lastHour.Hour < DateTime.Now.Hour) || ((this.lastHour.Hour == 0x17) && (DateTime.Now.Hour == 0)))
+                if ((this.lastHour.Hour < DateTime.Now.Hour) || ((this.lastHour.Hour == 23) && (DateTime.Now.Hour == 0)))
                 {
                     // The previous hour is captured before lastHour is reset, so the archiver gets
                     // the period that just ended.
@@ -221,11 +221,11 @@ namespace LMANHelper
                     this.UiServer_ClientConnectMessageReceived(this, null);
                     break;
 
-                case 0xc9:
+                case 201:
                     this.UiServer_HearthBeatMessageReceived(this, null);
                     break;
 
-                case 0xca:
+                case 202:
                     this.UiServer_ClientDisconnectMessageReceived(this, null);
                     break;
             }

@@ -21,13 +21,13 @@ namespace LMANHelper.TFTP
                 }
                 // TFTP uses port 69. If it is already bound, server stays null and StartTFTPServer
                 // logs the failure from its catch.
-                if (!Helper.CheckPortBind(0x45))
+                if (!Helper.CheckPortBind(69))
                 {
                     Helper.LogIt(MultiLanguageHelper.MLangHelper.GetTranslate("AddNewSourceForm_portUsingViaSystem"));
                 }
                 else
                 {
-                    this.server = new TftpServer(0x45);
+                    this.server = new TftpServer(69);
                     this.server.OnError += new TftpServerErrorHandler(this.Server_OnError);
                     this.server.OnWriteRequest += new TftpServerEventHandler(this.Server_OnWriteRequest);
                 }
