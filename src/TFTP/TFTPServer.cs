@@ -57,8 +57,7 @@ namespace LMANHelper.TFTP
 
         private void Server_OnWriteRequest(ITftpTransfer transfer, EndPoint client)
         {
-            char[] separator = new char[] { ':' };
-            string[] ip = client.ToString().Split(separator);
+            string[] ip = client.ToString().Split(':');
             bool foundAddress = false;
             string sourceName = "";
             // No break: if several sources share an address, the last match sets sourceName.
