@@ -152,7 +152,7 @@ namespace LMANHelper
                 {
                     // The previous hour is captured before lastHour is reset, so the archiver gets
                     // the period that just ended.
-                    DateTime distroyTimer = this.lastHour;
+                    DateTime previousHour = this.lastHour;
                     this.lastHour = DateTime.Now;
                     // At the midnight rollover the syslog receiver is told to write to file before
                     // archiving.
@@ -160,7 +160,7 @@ namespace LMANHelper
                     {
                         this.SyslogServer.WriteToFile();
                     }
-                    Helper.Archiver(distroyTimer);
+                    Helper.Archiver(previousHour);
                 }
             }
             catch (Exception ex)
