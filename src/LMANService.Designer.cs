@@ -3,8 +3,6 @@ namespace LMANHelper
     using LogWorker;
     using MultiLanguageHelper;
     using System.ComponentModel;
-    using System.Runtime.CompilerServices;
-    using System.Runtime.Versioning;
     using System.ServiceProcess;
     using System.Timers;
     using TFTP;

@@ -4,8 +4,6 @@ namespace LMANHelper
     using MultiLanguageHelper;
     using System;
     using System.IO;
-    using System.Runtime.CompilerServices;
-    using System.Runtime.Versioning;
     using System.ServiceProcess;
     using System.Text.RegularExpressions;
     using System.Threading.Tasks;

@@ -3,7 +3,6 @@ namespace LMANHelper.TFTP
     using System;
     using System.IO;
     using System.Net;
-    using System.Runtime.CompilerServices;
     using Tftp.Net;
 
     public class TFTPServer
